@@ -366,7 +366,7 @@ namespace KNN
                     {
                         for (int j = 0; j < cols.GetLength(0); j++)
                         {
-                            if (cols[j] < i)
+                            if (i < cols[j])
                             {
                                 num_same_elements_before[j]++;
                             }
@@ -587,7 +587,7 @@ namespace KNN
                 {
                     for (int j = 0; j < cols.GetLength(0); j++)
                     {
-                        if (cols[j] < i)
+                        if (i < cols[j])
                         {
                             num_same_elements_before[j]++;
                         }
@@ -597,13 +597,13 @@ namespace KNN
 
             Matrix<double> spe_data = new DenseMatrix(specified_data.RowCount, specified_data.ColumnCount);
 
-            // method is used to scale scenario data likely to be  used for conditioning forecast 
-            scale_scenario(specified_data, out spe_data,saved_scaleminmax, cols);
-
             for (int i = 0; i < cols.GetLength(0); i++)
             {
                 cols[i] = cols[i] - num_same_elements_before[i];
             }
+
+            // method is used to scale scenario data likely to be  used for conditioning forecast 
+            scale_scenario(specified_data, out spe_data,saved_scaleminmax, cols);
 
             int[] indices = new int[global_k];
             forecast = new DenseMatrix(1, num_outputs);
