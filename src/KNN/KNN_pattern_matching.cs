@@ -215,7 +215,8 @@ namespace KNN
                 indices[k_k] = final_indices[k_k];
                 if (corr2 == true)
                 {
-                    final_dist_vec[k_k] = -1 * dist_vec2[k_k];
+                    //the weights take 1/d, so turn the correlation into the distance 1 - corr (kept above zero)
+                    final_dist_vec[k_k] = 1 + dist_vec2[k_k] + 0.000001;
                 }
                 else
                 {
@@ -236,6 +237,12 @@ namespace KNN
             //the constituent standard deviations
 
             double result = sum_fn(pointwise_mult(mat1, mat2))/Math.Sqrt(sum_fn(pointwise_mult(mat1, mat1))*sum_fn(pointwise_mult(mat2, mat2)));
+
+            //a flat window has nothing to correlate, so it counts as uncorrelated
+            if (double.IsNaN(result))
+            {
+                result = 0;
+            }
 
             return result;
         }

@@ -52,6 +52,25 @@ namespace KNN.Tests
         }
 
         [Fact]
+        public void ForecastAhead_stays_within_the_range_of_the_history()
+        {
+            // the neighbours are weighted by how well they correlate
+            Matrix<double> mixed = Matrix<double>.Build.DenseOfArray(new double[,] { { 7, 7 }, { 0, 1 }, { 9, 3 }, { 2, 0 }, { 3, 3 }, { 8, 2 }, { 8, 1 }, { 0, 8 }, { 5, 7 } });
+            // the window 4, 4 is flat
+            double[] steps = { 1, 2, 4, 4, 3, 1, 2, 5, 6, 4, 2, 3, 5, 6, 4, 2 };
+            Matrix<double> flat = Matrix<double>.Build.Dense(16, 1, (i, j) => steps[i]);
+            foreach (Matrix<double> history in new[] { mixed, flat })
+            {
+                KNN_pattern_matching knn = new KNN_pattern_matching(history, 2, 2);
+                knn.ForecastAhead(2);
+                for (int j = 0; j < history.ColumnCount; j++)
+                {
+                    Assert.All(knn.forecast.Column(j), v => Assert.InRange(v, history.Column(j).Minimum(), history.Column(j).Maximum()));
+                }
+            }
+        }
+
+        [Fact]
         public void Out_of_sample_scores_the_held_back_rows_in_original_units()
         {
             Matrix<double> data = waves(60);
