@@ -1050,8 +1050,8 @@ namespace KNN
                 double std_dev = stats.StandardDeviation;
                 Matrix<double> zero_mean_unit_variance = zero_mean_vec.Divide(std_dev).ToColumnMatrix();
 
-                scaleminmax[1, i] = (double)stats.Minimum;
-                scaleminmax[2, i] = (double)stats.Maximum;
+                scaleminmax[1, i] = stats.Minimum;
+                scaleminmax[2, i] = stats.Maximum;
 
                 double minimum = scaleminmax[1, i];
                 double maximum = scaleminmax[2, i];
@@ -1062,25 +1062,25 @@ namespace KNN
                         const int up = 1;
                         const int low = -1;
                         Vector<double> final_return = (up - low) * (new_vec - minimum) / (maximum - minimum) + low;
-                        scaleminmax[0, i] = (double)(1);
+                        scaleminmax[0, i] = 1;
                         scaledMatrix.SetSubMatrix(0, m.RowCount, i, 1, final_return.ToColumnMatrix());
                         break;
                     case 2:
                         const int up2 = 1;
                         const int low2 = 0;
                         Vector<double> final_return2 = (up2 - low2) * (new_vec - minimum) / (maximum - minimum) + low2;
-                        scaleminmax[0, i] = (double)2;
+                        scaleminmax[0, i] = 2;
                         scaledMatrix.SetSubMatrix(0, m.RowCount, i, 1, final_return2.ToColumnMatrix());
                         break;
                     case 3:
                         scaledMatrix.SetSubMatrix(0, m.RowCount, i, 1, zero_mean_unit_variance);
-                        scaleminmax[0, i] = (double)3;
+                        scaleminmax[0, i] = 3;
                         scaleminmax[1, i] = mean;
                         scaleminmax[2, i] = std_dev;
                         break;
                     case 4:
                         scaledMatrix.SetSubMatrix(0, m.RowCount, i, 1, zero_mean_vec.ToColumnMatrix());
-                        scaleminmax[0, i] = (double)4;
+                        scaleminmax[0, i] = 4;
                         scaleminmax[1, i] = mean;
                         break;
                 }
