@@ -487,15 +487,11 @@ namespace KNN
                  //reform the train_input (for next time)
                  if (global_lag == 1)
                  {
-                     Matrix<double> double_check = new DenseMatrix(1, 1);
-                     double_check = ofs_forecast.SubMatrix(of_sample_iter, 1, 0, ofs_forecast.ColumnCount);
-                     tune_test_inputs = double_check;
+                     tune_test_inputs = ofs_forecast.SubMatrix(of_sample_iter, 1, 0, ofs_forecast.ColumnCount);
                  }
                  else
                  {
-                     Matrix<double> train_input_new_appendage = new DenseMatrix(1, 1);
-                     train_input_new_appendage = ofs_forecast.SubMatrix(of_sample_iter, 1, 0, ofs_forecast.ColumnCount);
-                     tune_test_inputs = tune_test_inputs.SubMatrix(1, global_lag - 1, 0, tune_test_inputs.ColumnCount).Stack(train_input_new_appendage);
+                     tune_test_inputs = tune_test_inputs.SubMatrix(1, global_lag - 1, 0, tune_test_inputs.ColumnCount).Stack(ofs_forecast.SubMatrix(of_sample_iter, 1, 0, ofs_forecast.ColumnCount));
 
                  }
              }
