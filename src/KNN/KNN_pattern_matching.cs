@@ -932,9 +932,7 @@ namespace KNN
         {
             scaled = true;
 
-            int num_cols = 3;
-
-            global_lag = num_cols;
+            global_lag = 3;
             global_k = 3;
             scale_type = 2;
             corr1 = false;
@@ -962,9 +960,7 @@ namespace KNN
         {
             scaled = true;
 
-            int num_cols = 3;
-
-            global_lag = num_cols;
+            global_lag = 3;
             global_k = 3;
             scale_type = 2;
             corr1 = false;
@@ -991,8 +987,7 @@ namespace KNN
         public KNN_pattern_matching(Matrix<double> data)
         {
             scaled = true;
-            int num_cols = 3;
-            global_lag = num_cols;
+            global_lag = 3;
 
             global_k = 3;
             scale_type = 2;
